@@ -14,6 +14,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using ChromeTabs;
 using CommandLine;
+using CommandLine.Text;
 using log4net;
 using log4net.Config;
 using VelmeVex.Utilities;
@@ -34,7 +35,7 @@ namespace VelmeVex
 		private static Mutex mutex;
 		private static bool hasMutexHandle;
 		public static List<MainWindow> mainWindows = new List<MainWindow>();
-		private static Eula2Window eula2Window;
+		private static EulaWindow eula2Window;
 		public static HotKeys hotKeys;
 		private static OptInManager optInManager = new OptInManager(new OptInRegistry());
 		public static bool DarkTheme = false;
@@ -208,7 +209,7 @@ namespace VelmeVex
 			if (!RegistryHelper.GetEulaAccepted())
 			{
 				log.Info("Displaying EULA dialog");
-				eula2Window = new Eula2Window();
+				eula2Window = new EulaWindow();
 				eula2Window.ShowDialog();
 			}
 
@@ -246,6 +247,9 @@ namespace VelmeVex
 			app.InitializeComponent();
 
 			AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionHandler;
+
+			// The window's menu reads the hot-key labels as it is built, before Startup runs.
+			hotKeys = new HotKeys { HotKeysDisabled = RegistryHelper.GetHotKeysDisabled() };
 			
 			var w = new MainWindow(new AppViewModel(), opts);
 			mainWindows.Add(w);
@@ -262,6 +266,26 @@ namespace VelmeVex
 			}
 
 			log.Info("Program end");
+		}
+
+		/// <summary>
+		/// Shows the parser's help text, with what was wrong, for a bad command line; called at
+		/// start-up and, on a pipe thread, for the arguments of a second start.
+		/// </summary>
+		public static void HandleParseError(IEnumerable<Error> errs, string[] args)
+		{
+			log.Info("Unable to parse arguments: " + string.Join(", ", errs.Select(e => e.Tag)));
+			var result = new Parser(settings => settings.HelpWriter = null).ParseArguments<Options>(args);
+			string helpText = HelpText.AutoBuild(result);
+
+			if (Application.Current == null)
+			{
+				new HelpCommandLineDialog(helpText).ShowDialog();
+			}
+			else
+			{
+				Application.Current.Dispatcher.Invoke(() => new HelpCommandLineDialog(helpText).ShowDialog());
+			}
 		}
 
 		private static string GetCurrentVersion()

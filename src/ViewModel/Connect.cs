@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Media;
 
 using VelmeVex.Model;
-using VelmeVex.Common;
 
 
 namespace VelmeVex.ViewModel

@@ -508,7 +508,7 @@ namespace VelmeVex.ViewModel
                                     try
                                     {
                                         if (((item.Item.IsDirectory && Directory.Exists(targetFilePath)) || (!item.Item.IsDirectory && File.Exists(targetFilePath))))
-                                            ShowOverrideDialog(targetFilePath, sourceFilePath, item.SourceEnv, item.TargetEnv);
+                                            ShowOverrideDialog(sourceFilePath, targetFilePath, item.SourceEnv, item.TargetEnv);
                                         else
                                         {
                                             ProgressBarVisibility = System.Windows.Visibility.Visible;
@@ -573,12 +573,12 @@ namespace VelmeVex.ViewModel
                 });
         }
 
-        private void ShowOverrideDialog(string localPath, string remotePath, Env sourceEnv, Env targetEnv)
+        private void ShowOverrideDialog(string sourcePath, string targetPath, Env sourceEnv, Env targetEnv)
         {
 
             MainWindow.Dispatcher.Invoke(() =>
             {
-                var dialog = new ConfirmationDialog(MainWindow, $"Item {remotePath} already exists. Do you want to overwrite it? {Environment.NewLine}{Environment.NewLine}", false) { Topmost = true };
+                var dialog = new ConfirmationDialog(MainWindow, $"Item {targetPath} already exists. Do you want to overwrite it? {Environment.NewLine}{Environment.NewLine}", false) { Topmost = true };
                 dialog.Focus();
                 dialog.Closing += (sender, e) =>
                 {
@@ -586,13 +586,13 @@ namespace VelmeVex.ViewModel
                     {
                         ProgressBarVisibility = System.Windows.Visibility.Visible;
                         if (sourceEnv == Env.Local && targetEnv == Env.Remote)
-                            copyWinsession.PutFiles(localPath, remotePath, false, new TransferOptions() { PreserveTimestamp = false });
+                            copyWinsession.PutFiles(sourcePath, targetPath, false, new TransferOptions() { PreserveTimestamp = false });
 
                         if (sourceEnv == Env.Local && targetEnv == Env.Local)
-                            File.Copy(localPath, remotePath, true);
+                            File.Copy(sourcePath, targetPath, true);
 
                         if (sourceEnv == Env.Remote)
-                            copyWinsession.GetFiles(remotePath, localPath);
+                            copyWinsession.GetFiles(sourcePath, targetPath);
 
                         ProgressBarVisibility = System.Windows.Visibility.Collapsed;
                     }
@@ -647,7 +647,7 @@ namespace VelmeVex.ViewModel
             if (IsLocalActive)
                 OnLocalDoubleClick(new FileTransferItem { FileName = ".." });
             else
-                OnRemoteDoubleClick(new FileTransferItem { FileName = remoteRoot + "/.." });
+                OnRemoteDoubleClick(new FileTransferItem { FileName = "..", IsDirectory = true });
         }
 
         private void OnLocalEnterKeyUp(object obj) => OnLocalDoubleClick(obj);

@@ -9,7 +9,6 @@ using System.Diagnostics;
 using System.Media;
 using System.Windows.Media;
 using System.Windows.Threading;
-using VelmeVex.GenericFunctions;
 using VelmeVex.Model;
 using ChromeTabs;
 using System.ComponentModel;

@@ -644,6 +644,14 @@ namespace VelmeVex.ViewModel
             JumpListManager.SetNewJumpList(Sessions);
         }
 
+        /// <summary>
+        /// Writes the shared collections to the autosave file; a main window calls it as it closes.
+        /// </summary>
+        public void SaveSessions()
+        {
+            DoExport(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ValteMex\\FreeTools\\Solar-PuTTY\\", "data.dat"));
+        }
+
         public RelayCommand ExportModelCommand { get; set; }
         public RelayCommand StartPuttygenCommand { get; set; }
         /// <summary>

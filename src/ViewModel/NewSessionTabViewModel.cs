@@ -223,6 +223,8 @@ namespace VelmeVex.ViewModel
                 // saved entry is chosen, the name does not matter.
                 if (WantToSaveCredentials())
                 {
+                    if (!SaveCredentialsCheck)
+                        PreFillCredentialsName();
                     CredentialsName = CredentialsName.Trim();
                     if (!string.IsNullOrEmpty(CredentialsName))
                     {

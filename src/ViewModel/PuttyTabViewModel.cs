@@ -379,10 +379,10 @@ namespace VelmeVex.ViewModel
                 string path = 
                     this.ValidatePath(
                         this.MainWindow.AppViewModel.LogsFolderDestination);
-                // The "hh" format is a 12-hour clock with no AM/PM, so a session started at 01:00
-                // and one at 13:00 on the same day get the same stamp and log file name.
+                // "HH" is the 24-hour clock, so sessions started 12 hours apart get different
+                // stamps and log file names.
                 string stamp = DateTime.Now.ToString(
-                    "yyyyMMddhhmmss", CultureInfo.InvariantCulture);
+                    "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
                 // The session name may contain characters that are illegal in file names; they
                 // become underscores, e.g. "db:prod" becomes "db_prod_20240101093000.log".
                 string file = 
@@ -687,7 +687,7 @@ namespace VelmeVex.ViewModel
         {
             // Setup Windows event handling on this thread
             // EVENT_SYSTEM_CAPTURESTART
-            uint minMaxEvent = 0x0009;
+            uint minMaxEvent = 0x0008;
 
             // Setup Windows event handling
             this.winEventDelegate = new Win32.WinEventDelegate(this.WinEventProc);

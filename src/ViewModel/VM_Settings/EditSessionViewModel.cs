@@ -21,7 +21,6 @@ using ComboBox = System.Windows.Controls.ComboBox;
 using MessageBox = System.Windows.MessageBox;
 using ValidationResult = System.ComponentModel.DataAnnotations.ValidationResult;
 using VelmeVex.Model;
-using VelmeVex.MyJumpList;
 
 #endregion
 
@@ -872,6 +871,7 @@ namespace VelmeVex.ViewModel.VM_Settings
             RemoveError("ScriptId");
             RemoveError("PrivateKeyPath");
             RemoveError("ConnectionType");
+            RemoveError("TelnetConnectionWaitSeconds");
         }
 
         private bool controlVisible;

@@ -1,0 +1,13 @@
+namespace VelmeVex.OptIn.SalesForce
+{
+    internal interface ISalesForceConfigurationProvider
+    {
+        string Url { get; }
+        string AuthToken { get; }
+    }
+
+    internal interface IOptInToUserInformationConverter
+    {
+        UserInformation convert(IOptIn optIn);
+    }
+}

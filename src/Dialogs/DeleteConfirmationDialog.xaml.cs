@@ -1,47 +1,23 @@
 using System.Windows;
-using System.Windows.Media;
 
 namespace VelmeVex
 {
     /// <summary>
-    /// Asks before deleting. Confirmed is true only when Delete closed it; Cancel is the default
-    /// button, so Enter does not delete. isError gives the dialog the look of an error (a red
-    /// "Error" heading and title), as in ConfirmationDialog.
+    /// Asks before deleting: the confirmation dialog with a Delete button. Confirmed is true only
+    /// when Delete closed it; Cancel is the default button, so Enter does not delete.
     /// </summary>
-    public partial class DeleteConfirmationDialog : Window
+    public class DeleteConfirmationDialog : ConfirmationDialog
     {
-        public bool Confirmed { get; private set; }
-
-        public DeleteConfirmationDialog(Window owner, string message, bool isError)
+        public DeleteConfirmationDialog(Window owner, string message, bool isError) : base(owner, message, isError)
         {
-            InitializeComponent();
-
-            // A window can only be an owner once it has been shown.
-            if (owner != null && owner.IsLoaded)
+            if (!isError)
             {
-                Owner = owner;
-                WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                Title = "Delete";
+                HeadingText.Text = "Delete";
             }
-            else
-            {
-                WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            }
-
-            MessageText.Text = message;
-
-            if (isError)
-            {
-                Title = "Error";
-                HeadingText.Text = "Error";
-                HeadingText.Foreground = Brushes.Red;
-            }
-        }
-
-        private void ButtonDelete_Click(object sender, RoutedEventArgs e)
-        {
-            // Set before closing: the Closing handlers run before ShowDialog returns.
-            Confirmed = true;
-            DialogResult = true;
+            OkButton.Content = "Delete";
+            OkButton.IsDefault = false;
+            CancelButton.IsDefault = true;
         }
     }
 }

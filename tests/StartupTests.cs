@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading.Tasks;
 using CommandLine;
 using Microsoft.Win32;
@@ -21,7 +22,10 @@ namespace VelmeVex.Tests
     [Collection("Registry")]
     public class StartupTests : IDisposable
     {
-        private const string ProgramKey = @"Software\ValteMex\Solar-PuTTY";
+        // The program's own registry key, the one private constant of RegistryHelper; the opt-in
+        // values live below it.
+        private static readonly string ProgramKey = (string)typeof(RegistryHelper)
+            .GetFields(BindingFlags.NonPublic | BindingFlags.Static).Single(f => f.IsLiteral).GetValue(null);
 
         public StartupTests()
         {

@@ -386,6 +386,15 @@ namespace VelmeVex.ViewModel
             if (newAuthScript != null && this.AuthScripts.FirstOrDefault(s => s.Id == newAuthScript.Id) == null)
                 this.AuthScripts.Add(newAuthScript);
 
+            // The new session tab replaces the currently selected tab instead of being appended.
+            SwitchTabs(CreateSessionTab(newSession, newCredentials, newAuthScript));
+        }
+
+        /// <summary>
+        /// Makes the tab a session opens in; the tab is not added to the window.
+        /// </summary>
+        public TabBase CreateSessionTab(Session newSession, Credentials newCredentials, AuthenticateScript newAuthScript)
+        {
             // Create new tab depends on Type
             TabBase newTab;
             // SCP, SFTP and FTP open a file-transfer tab; every other type opens a terminal tab,
@@ -400,8 +409,7 @@ namespace VelmeVex.ViewModel
                 newTab.PuttyProcessExited += new EventHandler(RemoveTabWithExitedProcess);
             }
 
-            // The new session tab replaces the currently selected tab instead of being appended.
-            SwitchTabs(newTab);
+            return newTab;
         }
 
         public PuttyTabViewModel CreatePuttyTab(Session session, Credentials credentials, AuthenticateScript script, MainWindow mainWindow, bool connectAsync = true)

@@ -53,28 +53,17 @@ namespace VelmeVex.ViewModel
         }
 
         /// <summary>
-        /// Makes the tab for a saved session with its saved credentials and script: a file
-        /// transfer tab for SCP, SFTP and FTP, a terminal tab for the others. The tab is not added
-        /// to the window.
+        /// Makes the tab for a saved session with its saved credentials and script. The tab is not
+        /// added to the window.
         /// </summary>
         public static TabBase CreateSessionTab(MainWindow mainWindow, Session session)
         {
-            var vmMainWindow = mainWindow.VmMainWindow;
             var credentials = mainWindow.AppViewModel.Credentials.FirstOrDefault(c => c.Id == session.CredentialsID);
             var script = mainWindow.AppViewModel.AuthScripts.FirstOrDefault(s => s.Id == session.AuthenticateScript);
 
             session.LastTimeOpen = DateTime.Now;
 
-            if (session.ConnectionType == ConnectionTypeEnum.SCP ||
-                session.ConnectionType == ConnectionTypeEnum.SFTP ||
-                session.ConnectionType == ConnectionTypeEnum.FTP)
-            {
-                return vmMainWindow.CreateFileTransferTab(session, credentials, script, mainWindow);
-            }
-
-            var tab = vmMainWindow.CreatePuttyTab(session, credentials, script, mainWindow);
-            tab.PuttyProcessExited += vmMainWindow.RemoveTabWithExitedProcess;
-            return tab;
+            return mainWindow.VmMainWindow.CreateSessionTab(session, credentials, script);
         }
 
         protected override void ActivateTab()

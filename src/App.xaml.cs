@@ -248,8 +248,9 @@ namespace VelmeVex
 
 			AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionHandler;
 
-			// The window's menu reads the hot-key labels as it is built, before Startup runs.
-			hotKeys = new HotKeys { HotKeysDisabled = RegistryHelper.GetHotKeysDisabled() };
+			// The window's menu reads the hot-key labels as it is built, before Startup runs;
+			// App_OnStartup then applies the stored switch, and the window follows the change.
+			hotKeys = new HotKeys();
 			
 			var w = new MainWindow(new AppViewModel(), opts);
 			mainWindows.Add(w);

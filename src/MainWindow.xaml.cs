@@ -33,6 +33,10 @@ namespace VelmeVex
             VmMainWindow = new MainWindowViewModel(this, App.mainWindows.Count == 0);
             DataContext = VmMainWindow;
 
+            // App creates the hot keys before the first window; the menu's key labels are read
+            // again whenever the settings switch turns them on or off.
+            App.hotKeys.PropertyChanged += HotKeys_PropertyChanged;
+
             this.options = options;
             ProcessCommandLineArguments(this.options);
         }
@@ -53,17 +57,6 @@ namespace VelmeVex
             base.OnSourceInitialized(e);
             Handle = new WindowInteropHelper(this).Handle;
             VmMainWindow.RegisterWindowResizeEvent();
-        }
-
-        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
-        {
-            // App creates the hot keys when the application starts running, after this window was
-            // built, so the menu's key labels are read again here and whenever the switch changes.
-            if (App.hotKeys != null)
-            {
-                App.hotKeys.PropertyChanged += HotKeys_PropertyChanged;
-            }
-            RefreshHotKeyLabels();
         }
 
         private void HotKeys_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -100,10 +93,7 @@ namespace VelmeVex
             log.Debug("OnClosed()");
             IsWindowClosed = true;
 
-            if (App.hotKeys != null)
-            {
-                App.hotKeys.PropertyChanged -= HotKeys_PropertyChanged;
-            }
+            App.hotKeys.PropertyChanged -= HotKeys_PropertyChanged;
 
             // Removing a tab runs its Cleanup. The terminals' processes are left to App, which ends
             // them when the program exits.

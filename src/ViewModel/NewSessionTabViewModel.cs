@@ -209,8 +209,8 @@ namespace VelmeVex.ViewModel
 
         /// <summary>
         /// This getter has side effects. It trims CredentialsName and SessionName, may fill in a
-        /// session name, and adds or removes errors. The result also counts errors raised
-        /// elsewhere, because it returns !HasErrors.
+        /// credentials name and a session name, and adds or removes errors. The result also counts
+        /// errors raised elsewhere, because it returns !HasErrors.
         /// </summary>
         public bool InputIsValid
         {
@@ -461,6 +461,7 @@ namespace VelmeVex.ViewModel
                 // the incoming value rather than the stored type.
                 SetDefaultPort(value);
                 NewSession.ConnectionType = value;
+                NotifyPropertyChanged("ConnectionType");
                 NotifyPropertyChanged("PassphraseSettingsVisible");
                 // This runs after the assignment, so ConnectionType here already holds the new
                 // type; 0 is the enum's zero value.

@@ -277,6 +277,7 @@ namespace VelmeVex.ViewModel
                 keepTargetAlive: false);
 
             this.Panel.Disposed += Panel_Disposed;
+            this.Panel.Resize += Panel_Resize;
         }
 
         private string BuildPuttyArguments(
@@ -955,6 +956,18 @@ namespace VelmeVex.ViewModel
         private void Panel_Disposed(object sender, EventArgs e)
         {
             this.Cleanup();
+        }
+
+        /// <summary>
+        /// Keeps the embedded putty window the size of the panel as the window or tab is resized.
+        /// </summary>
+        private void Panel_Resize(object sender, EventArgs e)
+        {
+            if (PuttyAppWin != IntPtr.Zero)
+            {
+                Win32.MoveWindow(PuttyAppWin, 0, 0, Panel.ClientSize.Width,
+                    Panel.ClientSize.Height, true);
+            }
         }
 
         /// <summary>

@@ -1,12 +1,10 @@
-using System.Collections.ObjectModel;
 using System.Reflection;
 using log4net;
-using VelmeVex.Model;
 
 namespace VelmeVex.ViewModel
 {
     /// <summary>
-    /// The scripting tab: the saved scripts that a session can run after authentication.
+    /// The scripting tab that MainWindowBase.CreateNewScriptingTab makes; nothing opens it.
     /// </summary>
     public class ScriptingTabViewModel : TabBase
     {
@@ -16,7 +14,5 @@ namespace VelmeVex.ViewModel
         {
             log.Debug("ScriptingTabViewModel(MainWindow mainWindow)");
         }
-
-        public ObservableCollection<AuthenticateScript> Scripts => MainWindow.AppViewModel.AuthScripts;
     }
 }

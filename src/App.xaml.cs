@@ -255,9 +255,6 @@ namespace VelmeVex
 			var w = new MainWindow(new AppViewModel(), opts);
 			mainWindows.Add(w);
 
-			// A new window with no tabs gets the overview tab so it never opens empty.
-			if (w.VmMainWindow.ItemCollection.Count == 0) w.VmMainWindow.AddOverviewTab();
-
 			// Re-checked because the licence dialog may close without acceptance; then the window
 			// is never shown and the method returns at once.
 			if (RegistryHelper.GetEulaAccepted())
@@ -271,7 +268,8 @@ namespace VelmeVex
 
 		/// <summary>
 		/// Shows the parser's help text, with what was wrong, for a bad command line; called at
-		/// start-up and, on a pipe thread, for the arguments of a second start.
+		/// start-up and, on a pipe thread, for the arguments of a second start; that call returns
+		/// without waiting for the dialog.
 		/// </summary>
 		public static void HandleParseError(IEnumerable<Error> errs, string[] args)
 		{
@@ -285,7 +283,7 @@ namespace VelmeVex
 			}
 			else
 			{
-				Application.Current.Dispatcher.Invoke(() => new HelpCommandLineDialog(helpText).ShowDialog());
+				Application.Current.Dispatcher.BeginInvoke(new Action(() => new HelpCommandLineDialog(helpText).ShowDialog()));
 			}
 		}
 

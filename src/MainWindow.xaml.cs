@@ -37,8 +37,19 @@ namespace VelmeVex
             // again whenever the settings switch turns them on or off.
             App.hotKeys.PropertyChanged += HotKeys_PropertyChanged;
 
+            // The command line is acted on once the window is shown, so nothing starts while the
+            // licence is not accepted (App then never shows the window).
             this.options = options;
-            ProcessCommandLineArguments(this.options);
+            Loaded += MainWindow_Loaded;
+        }
+
+        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            Loaded -= MainWindow_Loaded;
+            ProcessCommandLineArguments(options);
+
+            // A new window with no tabs gets the overview tab so it never opens empty.
+            if (VmMainWindow.ItemCollection.Count == 0) VmMainWindow.AddOverviewTab();
         }
 
         public AppViewModel AppViewModel { get; set; }
@@ -119,8 +130,8 @@ namespace VelmeVex
 
         /// <summary>
         /// Opens what the command line asks: the saved sessions named by -i, or else a new session
-        /// made from a protocol flag and -h. Called at start-up and, on a pipe thread, with the
-        /// arguments of a second start; the work is done on this window's thread.
+        /// made from a protocol flag and -h. Called once the window is shown and, on a pipe thread,
+        /// with the arguments of a second start; the work is done on this window's thread.
         /// </summary>
         public void ProcessCommandLineArguments(Options opts)
         {
@@ -204,8 +215,8 @@ namespace VelmeVex
                 session.AuthenticateScript = script.Id;
             }
 
-            // Saves the session, its credentials and script, and opens the tab for its type.
-            VmMainWindow.AddNewSession(session, credentials, script);
+            // Opens the tab for its type in a tab of its own; the session is not saved.
+            VmMainWindow.AddNewTab(VmMainWindow.CreateSessionTab(session, credentials, script));
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Win32;
 using VelmeVex.Model;
 using VelmeVex.Utilities;
@@ -39,6 +40,7 @@ namespace VelmeVex.Tests
             string cipher = Crypto.Encrypt(json);
 
             Assert.DoesNotContain("Web", cipher);
+            Assert.NotEqual(Convert.ToBase64String(Encoding.UTF8.GetBytes(json)), cipher);
             Assert.Equal(json, Crypto.Decrypt(cipher));
         }
 

@@ -1,6 +1,8 @@
 // Stand-in for the Windows Script Host object model (IWshRuntimeLibrary): only the shortcut members
-// this program uses. A real .lnk shortcut is written by the Windows shell; this stand-in writes a
+// this program uses. Where the shell's own shortcut object exists (the WScript.Shell ProgID, on Windows),
+// Save creates and saves the .lnk shortcut through it, late-bound; where it does not (Mono), Save writes a
 // plain text file instead, at the shortcut's path, with one Key=Value line per field.
+using System;
 using System.IO;
 
 namespace IWshRuntimeLibrary
@@ -34,9 +36,22 @@ namespace IWshRuntimeLibrary
         public string TargetPath { get; set; }
         public string Arguments { get; set; }
 
-        /// <summary>Writes the text file at the shortcut's path; the folder must already exist.</summary>
+        /// <summary>Saves the shortcut through the shell's shortcut object, or writes the text file where that
+        /// object does not exist; either way at the shortcut's path, whose folder must already exist.</summary>
         public void Save()
         {
+            // Mono has no unmanaged activation: GetTypeFromProgID throws there instead of returning null.
+            var shellType = Type.GetType("Mono.Runtime") == null ? Type.GetTypeFromProgID("WScript.Shell") : null;
+            if (shellType != null)
+            {
+                dynamic shortcut = ((dynamic)Activator.CreateInstance(shellType)).CreateShortcut(path);
+                shortcut.Description = Description;
+                shortcut.IconLocation = IconLocation;
+                shortcut.TargetPath = TargetPath;
+                shortcut.Arguments = Arguments;
+                shortcut.Save();
+                return;
+            }
             File.WriteAllLines(path, new[]
             {
                 "TargetPath=" + TargetPath,

@@ -1,6 +1,6 @@
 // Stand-in for the WinSCP .NET assembly (WinSCPnet): the Session class with the members the file transfer tab
 // uses; it does the real work through SSH.NET (SCP, SFTP) and FluentFTP (FTP).
-// SCP: files move with SSH.NET's ScpClient; listing, stat, delete, mkdir, exists, touch and the home path
+// SCP: files move with SSH.NET's ScpClient; listing, stat, delete, mkdir, exists and the home path
 // (`pwd`) are shell commands run over a second SSH connection (SshClient), which expects a POSIX shell and GNU ls.
 using System;
 using System.Collections.Generic;
@@ -109,15 +109,15 @@ namespace WinSCP
             Output($"Downloading {remotePath} to {localPath}");
             var items = new List<Item>();
             if (Try(() => PlanGet(Stat(remotePath), localPath, items)))
-                Transfer(items, true, true);
+                Transfer(items, true);
         }
 
         public void PutFiles(string localPath, string remotePath, bool remove, TransferOptions options)
         {
             Output($"Uploading {localPath} to {remotePath}");
             var items = new List<Item>();
-            if (Try(() => PlanPut(localPath, remotePath, items)) && Transfer(items, false, options?.PreserveTimestamp ?? true) && remove)
-                Try(() => { if (Directory.Exists(localPath)) Directory.Delete(localPath, true); else File.Delete(localPath); });
+            if (Try(() => PlanPut(localPath, remotePath, items)))
+                Transfer(items, false);
         }
 
         public void RemoveFiles(string path)
@@ -220,6 +220,8 @@ namespace WinSCP
                 case Protocol.Ftp:
                     if (ftp.DirectoryExists(path))
                         return new RemoteFileInfo { FullName = path, IsDirectory = true };
+                    if (!ftp.FileExists(path))
+                        throw new IOException("No such file " + path);
                     return new RemoteFileInfo { FullName = path, LastWriteTime = ftp.GetModifiedTime(path), Length = ftp.GetFileSize(path) };
                 default:
                     var info = ParseLs(Run("LC_ALL=C ls -ldL --time-style=+%s -- " + Quote(path)), "") ?? throw new SessionRemoteException("Cannot read " + path);
@@ -295,7 +297,7 @@ namespace WinSCP
             if (!Directory.Exists(local))
             {
                 var file = new FileInfo(local);
-                items.Add(new Item { Source = local, Target = remote, Length = file.Length, TimeUtc = file.LastWriteTimeUtc });
+                items.Add(new Item { Source = local, Target = remote, Length = file.Length });
                 return;
             }
             if (!Exists(remote))
@@ -304,7 +306,7 @@ namespace WinSCP
                 PlanPut(entry, remote.TrimEnd('/') + "/" + Path.GetFileName(entry), items);
         }
 
-        private bool Transfer(List<Item> items, bool download, bool preserveTimestamp)
+        private bool Transfer(List<Item> items, bool download)
         {
             long total = Math.Max(1, items.Sum(i => i.Length)), done = 0;
             foreach (var item in items)
@@ -323,15 +325,12 @@ namespace WinSCP
                     {
                         using (var stream = File.Create(item.Target))
                             Download(item.Source, stream, progress);
-                        if (preserveTimestamp)
-                            File.SetLastWriteTimeUtc(item.Target, item.TimeUtc);
+                        File.SetLastWriteTimeUtc(item.Target, item.TimeUtc);
                     }
                     else
                     {
                         using (var stream = File.OpenRead(item.Source))
                             Upload(stream, item.Target, progress);
-                        if (preserveTimestamp)
-                            SetRemoteTime(item.Target, item.TimeUtc);
                     }
                     progress(item.Length);
                 }
@@ -375,16 +374,6 @@ namespace WinSCP
             scpProgress = progress;
             try { action(); }
             finally { scpProgress = null; }
-        }
-
-        private void SetRemoteTime(string remote, DateTime utc)
-        {
-            if (protocol == Protocol.Sftp)
-                sftp.SetLastWriteTimeUtc(remote, utc);
-            else if (protocol == Protocol.Ftp)
-                ftp.SetModifiedTime(remote, utc);
-            else
-                Run($"touch -m -d @{new DateTimeOffset(utc).ToUnixTimeSeconds()} -- {Quote(remote)}");
         }
 
         private bool Try(Action action)

@@ -16,16 +16,7 @@ namespace VelmeVex
         {
             InitializeComponent();
 
-            // A window can only be an owner once it has been shown.
-            if (owner != null && owner.IsLoaded)
-            {
-                Owner = owner;
-                WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            }
-            else
-            {
-                WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            }
+            CenterOver(this, owner);
 
             MessageText.Text = message;
 
@@ -34,6 +25,23 @@ namespace VelmeVex
                 Title = "Error";
                 HeadingText.Text = "Error";
                 HeadingText.Foreground = Brushes.Red;
+            }
+        }
+
+        /// <summary>
+        /// Centres a dialog over its owner, or over the screen while the owner is not shown yet: a
+        /// window can only be an owner once it has been shown.
+        /// </summary>
+        internal static void CenterOver(Window dialog, Window owner)
+        {
+            if (owner != null && owner.IsLoaded)
+            {
+                dialog.Owner = owner;
+                dialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            }
+            else
+            {
+                dialog.WindowStartupLocation = WindowStartupLocation.CenterScreen;
             }
         }
 

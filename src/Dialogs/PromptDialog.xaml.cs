@@ -19,16 +19,7 @@ namespace VelmeVex
         {
             InitializeComponent();
 
-            // A window can only be an owner once it has been shown.
-            if (owner != null && owner.IsLoaded)
-            {
-                Owner = owner;
-                WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            }
-            else
-            {
-                WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            }
+            ConfirmationDialog.CenterOver(this, owner);
 
             Title = title;
             MessageText.Text = message;

@@ -63,25 +63,28 @@ namespace OptInService
             using (var reader = new StreamReader(request.InputStream, request.ContentEncoding))
                 body = reader.ReadToEnd();
 
-            List<string> addresses = ReadAddresses(body);
+            List<string> addresses = ReadAddresses(body, out JToken messageGuid);
             if (addresses == null)
             {
                 Console.WriteLine("POST " + request.Url + " with body '" + body + "' -> 400");
                 return 400;
             }
 
-            Console.WriteLine("Accepted: " + string.Join(", ", addresses) + " (MessageGuid " + JObject.Parse(body)["MessageGuid"] + ")");
+            Console.WriteLine("Accepted: " + string.Join(", ", addresses) + " (MessageGuid " + messageGuid + ")");
             return 200;
         }
 
         /// <summary>
         /// The e-mail addresses of the submission, or null when the body is not one.
         /// </summary>
-        private static List<string> ReadAddresses(string body)
+        private static List<string> ReadAddresses(string body, out JToken messageGuid)
         {
+            messageGuid = null;
             try
             {
-                List<string> addresses = ((JArray)JObject.Parse(body)["Submission"]).Select(entry => (string)entry["Email"]).ToList();
+                JObject submission = JObject.Parse(body);
+                messageGuid = submission["MessageGuid"];
+                List<string> addresses = ((JArray)submission["Submission"]).Select(entry => (string)entry["Email"]).ToList();
                 // MailAddress throws on a missing or malformed address.
                 addresses.ForEach(address => new MailAddress(address));
                 return addresses.Count > 0 ? addresses : null;

@@ -306,7 +306,7 @@ namespace WinSCP
                 PlanPut(entry, remote.TrimEnd('/') + "/" + Path.GetFileName(entry), items);
         }
 
-        private bool Transfer(List<Item> items, bool download)
+        private void Transfer(List<Item> items, bool download)
         {
             long total = Math.Max(1, items.Sum(i => i.Length)), done = 0;
             foreach (var item in items)
@@ -343,10 +343,9 @@ namespace WinSCP
                 if (error != null)
                 {
                     Fail(error);
-                    return false;
+                    return;
                 }
             }
-            return true;
         }
 
         private void Download(string remote, Stream stream, Action<long> progress)

@@ -123,7 +123,6 @@ namespace VelmeVex
         {
             log.Debug("CreateNewMainWindow()");
             var window = new MainWindow(AppViewModel, new Options());
-            window.VmMainWindow.AddOverviewTab();
             App.mainWindows.Add(window);
             window.Show();
         }

@@ -632,8 +632,7 @@ namespace VelmeVex.ViewModel
             {
                 // After a merge the combined state is written back to the autosave file without a
                 // password. A failure here is only logged and does not undo the merge.
-                var autoSaveFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ValteMex\\FreeTools\\Solar-PuTTY\\", "data.dat");
-                DoExport(autoSaveFileName);
+                SaveSessions();
             }
             catch (Exception ex)
             {
@@ -645,7 +644,8 @@ namespace VelmeVex.ViewModel
         }
 
         /// <summary>
-        /// Writes the shared collections to the autosave file; a main window calls it as it closes.
+        /// Writes the shared collections to the autosave file: a main window as it closes, an
+        /// import after its merge.
         /// </summary>
         public void SaveSessions()
         {

@@ -326,7 +326,15 @@ namespace VelmeVex
 			{
 				// ReleaseMutex throws unless this thread owns the mutex, hence the check on
 				// hasMutexHandle.
-				mutex.ReleaseMutex();
+				try
+				{
+					mutex.ReleaseMutex();
+				}
+				catch (ApplicationException)
+				{
+					// A crash on another thread: the mutex is abandoned at exit, which the next
+					// start accepts.
+				}
 			}
 			mutex.Close();
 		}

@@ -89,7 +89,7 @@ namespace VelmeVex
                 var args = string.Format("-i {0}", session.Id);
                 JumpTask jumpTask = new JumpTask
                 {
-                    ApplicationPath = System.Reflection.Assembly.GetExecutingAssembly().CodeBase,
+                    ApplicationPath = System.Reflection.Assembly.GetExecutingAssembly().Location,
                     Arguments = args,
                     IconResourcePath = System.Reflection.Assembly.GetExecutingAssembly().Location,
                     Title = session.SessionName,
@@ -100,7 +100,7 @@ namespace VelmeVex
             }
             var task = new JumpTask
             {
-                ApplicationPath = System.Reflection.Assembly.GetExecutingAssembly().CodeBase,
+                ApplicationPath = System.Reflection.Assembly.GetExecutingAssembly().Location,
                 Arguments = "",
                 IconResourcePath = System.Reflection.Assembly.GetExecutingAssembly().Location,
                 Title = "Overview",

@@ -1,8 +1,11 @@
+using Microsoft.Win32;
 using VelmeVex.Model;
+using VelmeVex.Utilities;
 using Xunit;
 
 namespace VelmeVex.Tests
 {
+    [Collection("Registry")]
     public class FileTransferItemTests
     {
         [Theory]
@@ -14,6 +17,28 @@ namespace VelmeVex.Tests
         public void SizeIsShownInTheLargestUnitAboveOne(long bytes, string text)
         {
             Assert.Equal(text, FileTransferItem.ToPrettySize(bytes));
+        }
+
+        [Fact]
+        public void FilesOpenInTheProgramThatTheTextChoiceNames()
+        {
+            const string userChoice = @"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\.txt\UserChoice";
+            try
+            {
+                using (var key = Registry.CurrentUser.CreateSubKey(userChoice))
+                {
+                    key.SetValue("ProgId", "editor.exe");
+                    Assert.Equal("editor.exe", RegistryHelper.GetDefaultTextEditor());
+
+                    // A ProgId that names a file type, not a program.
+                    key.SetValue("ProgId", "Editor.TextFile");
+                    Assert.Equal("notepad.exe", RegistryHelper.GetDefaultTextEditor());
+                }
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(userChoice, false);
+            }
         }
     }
 }

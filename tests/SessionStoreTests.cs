@@ -79,6 +79,11 @@ namespace VelmeVex.Tests
         {
             WritePuttySession("test%20web", "web.example", 2222, "ssh", "alice", @"C:\keys\alice.ppk");
             WritePuttySession("test-db", "db.example", 23, "telnet", "", "");
+            using (var dbKey = Registry.CurrentUser.CreateSubKey(PuttySessions + "test-db"))
+            {
+                // A number stored as text still loads into the number property.
+                dbKey.SetValue("PortNumber", "23");
+            }
 
             var listed = RegistryHelper.GetPuttySessions().ToList();
             Assert.Contains("test%20web", listed);

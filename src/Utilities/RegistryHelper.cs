@@ -42,8 +42,8 @@ namespace VelmeVex.Utilities
                             // catch if the value can't convert to the setter's type. The array
                             // length is the setter's parameter count, one for a property.
                             object[] objs = new object[method.GetParameters().Select((p, i) => Convert.ChangeType(value, p.ParameterType)).Count()];
-                            // The raw registry value is what gets passed, not the converted copy.
-                            objs[0] = value;
+                            // The registry value is passed converted to the setter's type.
+                            objs[0] = Convert.ChangeType(value, method.GetParameters()[0].ParameterType);
                             method.Invoke(session, objs);
                         }
                     }
@@ -138,7 +138,7 @@ namespace VelmeVex.Utilities
                         registryKeyNew.SetValue("BrowserFlags", 0x08);
                         registryKeyNew.SetValue("CustomUrlApplication", codeBase);
                         registryKeyNew.SetValue("CustomUrlArguments",
-                                                "--" + protocol + " %1");
+                                                "--" + protocol + " \"%1\"");
                         registryKeyNew.SetValue("EditFlags", 0x02);
                         // An empty "URL Protocol" value is what marks the key as a URL protocol
                         // handler.
@@ -154,7 +154,7 @@ namespace VelmeVex.Utilities
                             Registry.ClassesRoot.CreateSubKey(protocol + @"\shell\open"))
                         using (RegistryKey registryKeyShellOpenCommand =
                             Registry.ClassesRoot.CreateSubKey(protocol + @"\shell\open\command"))
-                            registryKeyShellOpenCommand.SetValue("", codeBase + " --" + protocol + " %1");
+                            registryKeyShellOpenCommand.SetValue("", "\"" + codeBase + "\" --" + protocol + " \"%1\"");
                     }
                 }
             }
@@ -184,8 +184,8 @@ namespace VelmeVex.Utilities
                     else
                     {
                         // Keeps the text after the last separator, e.g. "Applications\foo.exe"
-                        // gives "foo.exe".
-                        return System.IO.Path.GetFileName(progId);
+                        // gives "foo.exe". A ProgId that names no program falls back to notepad.exe.
+                        return progId.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? System.IO.Path.GetFileName(progId) : @"notepad.exe";
                     }
                 }
             }

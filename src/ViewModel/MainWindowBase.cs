@@ -220,11 +220,11 @@ namespace VelmeVex.ViewModel
             }
 
             // Clean up the tab when removing it from the ItemCollection
-            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Remove)
+            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Remove ||
+                e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Replace)
             {
-                // Only the first removed item is cleaned up, which fits single Remove calls; a
-                // replace in SwitchTabs raises Replace, not Remove, so this branch does not run
-                // for it.
+                // Only the first removed item is cleaned up, which fits single Remove calls and
+                // the single replace in SwitchTabs.
                 var tabItemRemoved = e.OldItems[0] as TabBase;
                 if (tabItemRemoved != null)
                 {
@@ -251,8 +251,8 @@ namespace VelmeVex.ViewModel
             // Kill the process if TabItem is PuttyTabViewModel
             if (vm is PuttyTabViewModel viewModel && viewModel.PuttyProcessID > 0) {
                 try {
-                    Process p1 = Process.GetProcessById(viewModel.PuttyProcessID);
-                    p1.Kill();
+                    using (Process p1 = Process.GetProcessById(viewModel.PuttyProcessID))
+                        p1.Kill();
                 }
                 catch (Exception e) {
                     log.Debug("Unable to kill putty process", e);
@@ -331,7 +331,7 @@ namespace VelmeVex.ViewModel
             log.Debug(string.Format("Process ID {0} has exited with code {1}.", process.Id, process.ExitCode));
 
             // Check if there is an open session that uses the same process id.
-            var tabToRemove = ItemCollection.FirstOrDefault(t => t.PuttyProcessID == process.Id);
+            var tabToRemove = Application.Current.Dispatcher.Invoke(() => ItemCollection.FirstOrDefault(t => t.PuttyProcessID == process.Id));
             if (tabToRemove != null)
             {
                 try

@@ -414,7 +414,7 @@ namespace VelmeVex.ViewModel
                 DoExport(dialogFileName);
             }
 
-            using (var fs = new FileStream(dialogFileName, FileMode.Open))
+            using (var fs = new FileStream(dialogFileName, FileMode.Open, FileAccess.Read))
             {
                 using (var reader = new StreamReader(fs))
                 {
@@ -477,7 +477,7 @@ namespace VelmeVex.ViewModel
                         // merges anything itself.
                         return;
                     }
-                    catch (FormatException ex)
+                    catch (Exception ex) when (ex is FormatException || ex is JsonException)
                     {
                         log.Error(ex);
                         fs.Close();
@@ -683,16 +683,24 @@ namespace VelmeVex.ViewModel
             };
             if (System.Windows.Forms.DialogResult.OK == fileDialog.ShowDialog())
             {
-                DoExport(fileDialog.FileName, pd.MyPassword.Password);
+                if (!DoExport(fileDialog.FileName, pd.MyPassword.Password))
+                {
+                    var confirmationDialog = new ConfirmationDialog(mainWindowInstance, $"Unable to export sessions to '{fileDialog.FileName}'!")
+                    {
+                        Topmost = true
+                    };
+                    confirmationDialog.Focus();
+                    confirmationDialog.ShowDialog();
+                }
             }
         }
         /// <summary>
         /// Writes the current collections as JSON, encrypted with the password or with the no-key
         /// overload when password is null. The directory is created if needed and an existing file
-        /// is overwritten. Every error is logged and swallowed, so callers cannot tell whether the
-        /// write succeeded.
+        /// is overwritten. Every error is logged and swallowed; the result tells whether the write
+        /// succeeded.
         /// </summary>
-        public void DoExport(string fileName, string password = null)
+        public bool DoExport(string fileName, string password = null)
         {
             try
             {
@@ -715,10 +723,12 @@ namespace VelmeVex.ViewModel
                         writer.Write(toCrypt);
                     }
                 }
+                return true;
             }
             catch (Exception ex)
             { 
                 log.Error($"Unable to export, ex: {ex}");
+                return false;
             }
         }
 

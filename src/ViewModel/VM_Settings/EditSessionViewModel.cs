@@ -640,6 +640,7 @@ namespace VelmeVex.ViewModel.VM_Settings
             if (string.IsNullOrEmpty(SessionName))
             {
                 PreFillSessionName();
+                RemoveError("SessionName");
             }
             else if (MainWindow.AppViewModel.Sessions.FirstOrDefault(s => s.SessionName == SessionName && s.Id != EditedSession.Id) != null)
             {
@@ -1098,12 +1099,13 @@ namespace VelmeVex.ViewModel.VM_Settings
                 // new" entry is selected.
                 if (MainWindow.AppViewModel.Credentials.FirstOrDefault(c => c.Id == CredentialsID) == null)
                 {
+                    CredentialsID = Guid.Empty;
                     SelectedCredentials = CredentialsList.FirstOrDefault();
                     NotifyPropertyChanged("SelectedCredentials");
                 }
 
                 NotifyPropertyChanged("CredentialsList");
-                UpdateGUI();
+                UpdateGUI(ControlVisible ? Visibility.Visible : Visibility.Hidden);
             }
 
         }

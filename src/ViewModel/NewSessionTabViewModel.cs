@@ -40,7 +40,7 @@ namespace VelmeVex.ViewModel
             ColorList            = MainWindow.AppViewModel.SessionColors;
             // The list must be created before InitializeCredentialList, which clears and fills it
             // in place.
-            CredentialsList      = new List<ComboBoxCredentials>();
+            CredentialsList      = new ObservableCollection<ComboBoxCredentials>();
             InitializeCredentialList();
             Sessions             = MainWindow.AppViewModel.Sessions;
             Credentials          = MainWindow.AppViewModel.Credentials;
@@ -111,8 +111,8 @@ namespace VelmeVex.ViewModel
 
         public ObservableCollection<Brush> ColorList { get; set; }
         
-        private List<ComboBoxCredentials> credentialsList;
-        public List<ComboBoxCredentials> CredentialsList {
+        private ObservableCollection<ComboBoxCredentials> credentialsList;
+        public ObservableCollection<ComboBoxCredentials> CredentialsList {
             get
             {
                 return credentialsList;
@@ -469,7 +469,7 @@ namespace VelmeVex.ViewModel
                                             ConnectionType                      == ConnectionTypeEnum.SSHv2        || 
                                             value                               == ConnectionTypeEnum.Telnet);
                 NotifyPropertyChanged("TerminalProtocolSelected");
-                if (NewSession.ConnectionType == ConnectionTypeEnum.NoFTProtocol)
+                if (NewSession.ConnectionType != ConnectionTypeEnum.NoFTProtocol)
                 {
                     RemoveError("ConnectionType");
                 }
@@ -777,6 +777,9 @@ namespace VelmeVex.ViewModel
                     CredentialsList.Add(new ComboBoxCredentials(credentials.Id, credentials.CredentialsName));
                 }
             }
+            // Clearing the list drops the combo box's selection, so the chosen entry is announced
+            // again to select it in the refilled list.
+            NotifyPropertyChanged("CredentialsID");
         }
 
         private void CreateConnectionTypeList()

@@ -518,7 +518,8 @@ namespace VelmeVex.ViewModel
         private void Connect()
         {
             // Created makes a second Connect skip process start and window embedding while
-            // Disconnect has not reset it; the exit watcher below is still started on every call.
+            // Disconnect has not reset it; the exit watcher below is still started on every call,
+            // unless putty failed to start.
             if (!Created)
             {
                 Created = true;
@@ -533,6 +534,15 @@ namespace VelmeVex.ViewModel
                 }
 
                 this.StartPutty();
+
+                // A failed start, which StartPutty has logged, leaves no process to embed, hook or
+                // watch, so the tab shows as disconnected and can be reconnected.
+                if (this.PuttyProcess == null)
+                {
+                    State = ConnectionState.Disconnected;
+                    return;
+                }
+
                 // Embedding must follow StartPutty, since it needs PuttyAppWin from the started
                 // process.
                 this.ShowTerminalInMainWindow();
@@ -553,11 +563,18 @@ namespace VelmeVex.ViewModel
             State = ConnectionState.Connected;
 
             // The watcher blocks on WaitForExit on its own task, so the exit code and Disconnected
-            // state are set off the calling thread.
+            // state are set off the calling thread. It keeps the process of this call, since a
+            // reconnect replaces PuttyProcess; Disconnect turns events off before its deliberate
+            // kill, and the tab's state then belongs to the new connection.
+            Process process = this.PuttyProcess;
             new Task(() =>
             {
-                this.PuttyProcess.WaitForExit();
-                this.ExitCode = this.PuttyProcess.ExitCode;
+                process.WaitForExit();
+                if (!process.EnableRaisingEvents)
+                {
+                    return;
+                }
+                this.ExitCode = process.ExitCode;
                 State = ConnectionState.Disconnected;
                 base.ProcessExited(this);
             }).Start();
@@ -580,9 +597,9 @@ namespace VelmeVex.ViewModel
                 using (NamedPipeClientStream nps = new NamedPipeClientStream(
                     ".", this.PuttyPipe, pipeDirection, pipeOptions))
                 {
-                    // Connect blocks until putty creates the pipe; it has no timeout, so if putty
-                    // never opens the pipe this call does not return.
-                    nps.Connect();
+                    // Connect waits up to 60 seconds for putty to create the pipe; if putty fails
+                    // to connect or never opens the pipe, the TimeoutException ends the wait.
+                    nps.Connect(60000);
 
                     using (var sw = new StreamWriter(nps))
                     {
@@ -689,6 +706,13 @@ namespace VelmeVex.ViewModel
             // Setup Windows event handling on this thread
             // EVENT_SYSTEM_CAPTURESTART
             uint minMaxEvent = 0x0008;
+
+            // A reconnect registers again, so the hook of the previous putty process is removed
+            // first; this runs on the dispatcher thread, which set that hook.
+            if (this.winEventHook != IntPtr.Zero)
+            {
+                Win32.UnhookWinEvent(this.winEventHook);
+            }
 
             // Setup Windows event handling
             this.winEventDelegate = new Win32.WinEventDelegate(this.WinEventProc);
@@ -819,7 +843,9 @@ namespace VelmeVex.ViewModel
                     ProcessHelper.KillProcess(this.PuttyProcessID);
                     this.PuttyProcessID = 0;
                 }
-                // Resetting Created lets the next Connect start and embed a new putty process.
+                // Resetting Created and the process lets the next Connect start and embed a new
+                // putty process, and a start that fails leaves no old process behind.
+                this.PuttyProcess = null;
                 Created = false;
             }
         }

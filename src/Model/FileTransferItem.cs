@@ -42,12 +42,13 @@ namespace VelmeVex.Model
                 {
                     return new BitmapImage(new Uri(@"pack://application:,,,/Images/vital-stats01.png")); 
                 }
-                System.Drawing.Icon icon = System.Drawing.Icon.ExtractAssociatedIcon(FilePath);
+                using System.Drawing.Icon icon = System.Drawing.Icon.ExtractAssociatedIcon(FilePath);
                 if (icon == null)
                 {
                     return new BitmapImage(new Uri(@"pack://application:,,,/Images/vital-stats01.png"));
                 }
-                // Converts the Win32 icon handle into a WPF bitmap at its native size.
+                // Converts the Win32 icon handle into a WPF bitmap at its native size; the bitmap keeps a copy of
+                // the pixels, so the icon is released on return.
                 return Imaging.CreateBitmapSourceFromHIcon(icon.Handle, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
             }
         }

@@ -33,6 +33,9 @@ namespace VelmeVex.ViewModel
         private WinSCP.Session winsession;
         private WinSCP.Session copyWinsession;
         private Queue<ItemToCopy> itemsToCopy;
+        // Guards itemsToCopy and isCopying, which the copy loop shares with the threads that queue items.
+        private readonly object copyLock = new object();
+        private bool isCopying;
         private int progressValue;
         private int progressTotalValue;
         private string progressCopyText;
@@ -293,6 +296,7 @@ namespace VelmeVex.ViewModel
             if (File.Exists(Path.Combine(curDir, "WinSCP.exe")) && File.Exists(Path.Combine(curDir, "WinSCPnet.dll")))
             {
                 State = ConnectionState.Connecting;
+                winsession?.Dispose();
                 winsession = OpenSession(true);
                 if (winsession == null) return;
                 winsession.Failed += WinScpFailed;
@@ -417,7 +421,7 @@ namespace VelmeVex.ViewModel
                                 {
                                     if ((string.Compare(target, "..", StringComparison.OrdinalIgnoreCase) != 0) &&
                                         (string.Compare(target.Split('/').ToList().Last(), "..", StringComparison.OrdinalIgnoreCase) != 0))
-                                        winSession.RemoveFiles(target);
+                                        winSession.RemoveFiles(winSession.EscapeFileMask(target));
                                 }
                             }
 
@@ -480,92 +484,120 @@ namespace VelmeVex.ViewModel
         private void OnCopy() => OnCopy(null, IsLocalActive ? Env.Local : Env.Remote, !IsLocalActive ? Env.Local : Env.Remote);
         private void OnCopy(List<FileTransferItem> filetransferitems, Env sourceEnv, Env targetEnv, string sourceDir = null, string targetDir = null)
         {
-            (filetransferitems ?? (IsLocalActive ? LocalFilesSelected : RemoteFilesSelected)).ForEach((x) => itemsToCopy.Enqueue(new ItemToCopy() { Item = x, SourceDir = sourceDir, SourceEnv = sourceEnv, TargetDir = targetDir, TargetEnv = targetEnv }));
-            if (copyWinsession == null || !copyWinsession.Opened)
+            bool startCopying;
+            lock (copyLock)
+            {
+                (filetransferitems ?? (IsLocalActive ? LocalFilesSelected : RemoteFilesSelected)).ForEach((x) => itemsToCopy.Enqueue(new ItemToCopy() { Item = x, SourceDir = sourceDir, SourceEnv = sourceEnv, TargetDir = targetDir, TargetEnv = targetEnv }));
+                startCopying = !isCopying;
+                isCopying = true;
+            }
+            if (startCopying)
                 Task.Run(() =>
                 {
                     var winSession = OpenSession();
-                    if (winSession == null) return;
+                    if (winSession == null)
+                    {
+                        lock (copyLock) isCopying = false;
+                        return;
+                    }
                     copyWinsession = winSession;
                     copyWinsession.Failed += CopyFailed;
 
-                    while (itemsToCopy.Count > 0)
+                    while (true)
                     {
-                        var item = itemsToCopy.Dequeue();
-                        switch (item.TargetEnv)
+                        ItemToCopy item;
+                        lock (copyLock)
                         {
-                            case Env.Local:
-                                if ((string.Compare(item.Item.FileName, "..", StringComparison.OrdinalIgnoreCase) != 0) &&
-                                    (string.Compare(item.Item.FileName.Split('/').ToList().Last(), "..", StringComparison.OrdinalIgnoreCase) != 0))
-                                {
-                                    if (string.IsNullOrEmpty(item.TargetDir ?? localRoot))
+                            // The flag drops under the same lock as the last look at the queue, so that an item
+                            // queued after it starts a new loop.
+                            if (itemsToCopy.Count == 0)
+                            {
+                                isCopying = false;
+                                break;
+                            }
+                            item = itemsToCopy.Dequeue();
+                        }
+                        try
+                        {
+                            switch (item.TargetEnv)
+                            {
+                                case Env.Local:
+                                    if ((string.Compare(item.Item.FileName, "..", StringComparison.OrdinalIgnoreCase) != 0) &&
+                                        (string.Compare(item.Item.FileName.Split('/').ToList().Last(), "..", StringComparison.OrdinalIgnoreCase) != 0))
                                     {
-                                        WinSCPError = $"Cannot copy to: {item.TargetDir ?? LocalRoot}";
-                                        continue;
+                                        if (string.IsNullOrEmpty(item.TargetDir ?? localRoot))
+                                        {
+                                            WinSCPError = $"Cannot copy to: {item.TargetDir ?? LocalRoot}";
+                                            continue;
+                                        }
+                                        var sourceFilePath = (item.SourceDir ?? remoteRoot) + "/" + item.Item.FileName;
+                                        var targetFilePath = (item.TargetDir ?? localRoot) + "\\" + Path.GetFileName("/" + item.Item.FileName);
+                                        try
+                                        {
+                                            if (((item.Item.IsDirectory && Directory.Exists(targetFilePath)) || (!item.Item.IsDirectory && File.Exists(targetFilePath))))
+                                                ShowOverrideDialog(sourceFilePath, targetFilePath, item.SourceEnv, item.TargetEnv);
+                                            else
+                                            {
+                                                ProgressBarVisibility = System.Windows.Visibility.Visible;
+                                                switch (item.SourceEnv)
+                                                {
+                                                    case Env.Local:
+                                                        {
+
+                                                            if (item.Item.IsDirectory)
+                                                                CopyAll(new DirectoryInfo(sourceFilePath), new DirectoryInfo(targetFilePath));
+                                                            else
+                                                                File.Copy(sourceFilePath, targetFilePath);
+                                                            break;
+                                                        }
+                                                    case Env.Remote:
+                                                        copyWinsession.GetFiles(sourceFilePath, targetFilePath);
+                                                        break;
+                                                }
+
+                                                ProgressBarVisibility = System.Windows.Visibility.Collapsed;
+                                            }
+                                        }
+                                        catch (IOException)
+                                        {
+                                            ShowOverrideDialog(sourceFilePath, targetFilePath, item.SourceEnv, item.TargetEnv);
+                                        }
+                                        catch (Exception e)
+                                        {
+                                            WinSCPError = e.Message;
+                                            continue;
+                                        }
                                     }
-                                    var sourceFilePath = (item.SourceDir ?? remoteRoot) + "/" + item.Item.FileName;
-                                    var targetFilePath = (item.TargetDir ?? localRoot) + "\\" + Path.GetFileName("/" + item.Item.FileName);
-                                    try
+                                    break;
+                                case Env.Remote:
+                                    if (string.Compare(item.Item.FileName, "..", StringComparison.OrdinalIgnoreCase) != 0)
                                     {
-                                        if (((item.Item.IsDirectory && Directory.Exists(targetFilePath)) || (!item.Item.IsDirectory && File.Exists(targetFilePath))))
+                                        var sourceFilePath = (item.SourceDir ?? localRoot) + "\\" + item.Item.FileName;
+                                        var itemName = Path.GetFileName((item.SourceDir ?? localRoot) + "\\" + item.Item.FileName);
+                                        if (string.IsNullOrEmpty(itemName))
+                                        {
+                                            WinSCPError = "Cannot copy volumes!";
+                                            continue;
+                                        }
+                                        var targetFilePath = (item.TargetDir ?? remoteRoot) + "/" + itemName;
+                                        if (copyWinsession.FileExists(targetFilePath))
                                             ShowOverrideDialog(sourceFilePath, targetFilePath, item.SourceEnv, item.TargetEnv);
                                         else
                                         {
                                             ProgressBarVisibility = System.Windows.Visibility.Visible;
-                                            switch (item.SourceEnv)
-                                            {
-                                                case Env.Local:
-                                                    {
-
-                                                        if (item.Item.IsDirectory)
-                                                            CopyAll(new DirectoryInfo(sourceFilePath), new DirectoryInfo(targetFilePath));
-                                                        else
-                                                            File.Copy(sourceFilePath, targetFilePath);
-                                                        break;
-                                                    }
-                                                case Env.Remote:
-                                                    copyWinsession.GetFiles(sourceFilePath, targetFilePath);
-                                                    break;
-                                            }
-
+                                            copyWinsession.PutFiles(sourceFilePath, targetFilePath, false, new TransferOptions() { PreserveTimestamp = false });
                                             ProgressBarVisibility = System.Windows.Visibility.Collapsed;
                                         }
                                     }
-                                    catch (IOException)
-                                    {
-                                        ShowOverrideDialog(sourceFilePath, targetFilePath, item.SourceEnv, item.TargetEnv);
-                                    }
-                                    catch (Exception e)
-                                    {
-                                        WinSCPError = e.Message;
-                                        continue;
-                                    }
-                                }
-                                break;
-                            case Env.Remote:
-                                if (string.Compare(item.Item.FileName, "..", StringComparison.OrdinalIgnoreCase) != 0)
-                                {
-                                    var sourceFilePath = (item.SourceDir ?? localRoot) + "\\" + item.Item.FileName;
-                                    var itemName = Path.GetFileName((item.SourceDir ?? localRoot) + "\\" + item.Item.FileName);
-                                    if (string.IsNullOrEmpty(itemName))
-                                    {
-                                        WinSCPError = "Cannot copy volumes!";
-                                        continue;
-                                    }
-                                    var targetFilePath = (item.TargetDir ?? remoteRoot) + "/" + itemName;
-                                    if (copyWinsession.FileExists(targetFilePath))
-                                        ShowOverrideDialog(sourceFilePath, targetFilePath, item.SourceEnv, item.TargetEnv);
-                                    else
-                                    {
-                                        ProgressBarVisibility = System.Windows.Visibility.Visible;
-                                        copyWinsession.PutFiles(sourceFilePath, targetFilePath, false, new TransferOptions() { PreserveTimestamp = false });
-                                        ProgressBarVisibility = System.Windows.Visibility.Collapsed;
-                                    }
-                                }
-                                break;
+                                    break;
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            WinSCPError = e.Message;
                         }
                     }
-                    copyWinsession.Close();
+                    winSession.Close();
                     ProgressBarVisibility = System.Windows.Visibility.Collapsed;
                     LoadRemoteFiles();
                     if (!string.IsNullOrEmpty(localRoot))
@@ -611,7 +643,7 @@ namespace VelmeVex.ViewModel
                 try
                 {
                     if (File.Exists(path))
-                        Process.Start(RegistryHelper.GetDefaultTextEditor(), path);
+                        Process.Start(RegistryHelper.GetDefaultTextEditor(), "\"" + path + "\"");
                 }
                 catch (Exception e)
                 {
@@ -632,7 +664,7 @@ namespace VelmeVex.ViewModel
                         winsession.GetFiles(path, targetFile);
 
                         if (File.Exists(targetFile))
-                            Process.Start(RegistryHelper.GetDefaultTextEditor(), targetFile);
+                            Process.Start(RegistryHelper.GetDefaultTextEditor(), "\"" + targetFile + "\"");
                     });
                 }
                 catch (Exception e)
@@ -832,7 +864,7 @@ namespace VelmeVex.ViewModel
                 }
                 catch (SessionRemoteException e)
                 {
-                    remoteRoot = tmp;
+                    RemoteRoot = tmp;
                     if (e.Message.Contains("No media in drive") || (e.Message.Contains("Could not retrieve directory listing") && State == ConnectionState.Connected))
                     {
                         WinSCPError = e.Message;
@@ -847,7 +879,7 @@ namespace VelmeVex.ViewModel
                 }
                 catch (Exception e)
                 {
-                    remoteRoot = tmp;
+                    RemoteRoot = tmp;
                     State = ConnectionState.Disconnected;
                     ErrorMessage = e.Message;
                     RaisePropertyChanged("ErrorMessage");
@@ -961,18 +993,21 @@ namespace VelmeVex.ViewModel
             // Queue each file for copying into its new directory.
             foreach (FileInfo fi in source.GetFiles())
             {
-                itemsToCopy.Enqueue(new ItemToCopy()
+                lock (copyLock)
                 {
-                    Item = new FileTransferItem()
+                    itemsToCopy.Enqueue(new ItemToCopy()
                     {
-                        FileName = fi.Name,
-                        IsDirectory = false,
-                    },
-                    SourceEnv = Env.Local,
-                    SourceDir = source.FullName,
-                    TargetDir = target.FullName,
-                    TargetEnv = Env.Local
-                });
+                        Item = new FileTransferItem()
+                        {
+                            FileName = fi.Name,
+                            IsDirectory = false,
+                        },
+                        SourceEnv = Env.Local,
+                        SourceDir = source.FullName,
+                        TargetDir = target.FullName,
+                        TargetEnv = Env.Local
+                    });
+                }
             }
 
             // Copy each subdirectory using recursion.

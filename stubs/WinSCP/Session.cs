@@ -120,10 +120,23 @@ namespace WinSCP
                 Transfer(items, false);
         }
 
+        // As in WinSCP, the last part of the path is a file mask: * and ? are wildcards and [...] a set, so that
+        // EscapeFileMask's [*], [?] and [[] stand for the character itself.
         public void RemoveFiles(string path)
         {
             Output("Deleting " + path);
-            Try(() => Remove(path));
+            int cut = path.TrimEnd('/').LastIndexOf('/');
+            string dir = cut < 0 ? "." : cut == 0 ? "/" : path.Substring(0, cut), mask = path.TrimEnd('/').Substring(cut + 1);
+            if (mask.IndexOfAny(new[] { '*', '?', '[' }) < 0)
+                Try(() => Remove(path));
+            else
+                Try(() => Children(List(dir)).Where(f => Mask(mask).IsMatch(f.Name)).ToList().ForEach(f => Remove(f.FullName)));
+        }
+
+        public string EscapeFileMask(string fileMask)
+        {
+            int cut = fileMask.LastIndexOf('/') + 1;
+            return fileMask.Substring(0, cut) + fileMask.Substring(cut).Replace("[", "[[]").Replace("*", "[*]").Replace("?", "[?]");
         }
 
         public void CreateDirectory(string path)
@@ -176,6 +189,9 @@ namespace WinSCP
                 return c.Result;
             }
         }
+
+        private static Regex Mask(string mask) => new Regex("^" + Regex.Replace(mask, @"(?s)\[[^\]]+\]|.", m =>
+            m.Value == "*" ? ".*" : m.Value == "?" ? "." : m.Length > 1 ? "[" + Regex.Escape(m.Value.Substring(1, m.Length - 2)) + "]" : Regex.Escape(m.Value)) + "$", RegexOptions.Singleline);
 
         private static string Quote(string path) => "'" + path.Replace("'", "'\\''") + "'";
 

@@ -125,12 +125,16 @@ namespace WinSCP
         public void RemoveFiles(string path)
         {
             Output("Deleting " + path);
-            int cut = path.TrimEnd('/').LastIndexOf('/');
-            string dir = cut < 0 ? "." : cut == 0 ? "/" : path.Substring(0, cut), mask = path.TrimEnd('/').Substring(cut + 1);
+            string trimmed = path.TrimEnd('/');
+            int cut = trimmed.LastIndexOf('/');
+            string dir = cut < 0 ? "." : cut == 0 ? "/" : path.Substring(0, cut), mask = trimmed.Substring(cut + 1);
             if (mask.IndexOfAny(new[] { '*', '?', '[' }) < 0)
                 Try(() => Remove(path));
             else
-                Try(() => Children(List(dir)).Where(f => Mask(mask).IsMatch(f.Name)).ToList().ForEach(f => Remove(f.FullName)));
+            {
+                Regex pattern = Mask(mask);
+                Try(() => Children(List(dir)).Where(f => pattern.IsMatch(f.Name)).ToList().ForEach(f => Remove(f.FullName)));
+            }
         }
 
         public string EscapeFileMask(string fileMask)

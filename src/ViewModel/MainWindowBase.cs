@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Windows;
-using CX = log4net;
+using log4net;
 using System.Linq;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
@@ -132,7 +132,7 @@ namespace VelmeVex.ViewModel
         public List<int> ProcessesIDs { get; set; }
         public TabBase LastClosedTab { get; set; }
 
-        private static readonly CX.ILog log = CX.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         public MainWindowBase(MainWindow mainWindow)
         {
@@ -251,8 +251,8 @@ namespace VelmeVex.ViewModel
             // Kill the process if TabItem is PuttyTabViewModel
             if (vm is PuttyTabViewModel viewModel && viewModel.PuttyProcessID > 0) {
                 try {
-                    using (Process p1 = Process.GetProcessById(viewModel.PuttyProcessID))
-                        p1.Kill();
+                    using (Process process = Process.GetProcessById(viewModel.PuttyProcessID))
+                        process.Kill();
                 }
                 catch (Exception e) {
                     log.Debug("Unable to kill putty process", e);
@@ -434,14 +434,14 @@ namespace VelmeVex.ViewModel
         {
             log.Debug("CreatePuttyTab()");
 
-            FileTransferViewModel puttyTabVM = new FileTransferViewModel(mainWindowInstance, session, credentials, script, connectAsync);
-            puttyTabVM.TabName = session.SessionName;
-            puttyTabVM.TabColor = session.Color;
-            puttyTabVM.TabColorVisibility = Visibility.Visible;
-            puttyTabVM.MainWindow = mainWindow;
+            FileTransferViewModel fileTransferTabVM = new FileTransferViewModel(mainWindowInstance, session, credentials, script, connectAsync);
+            fileTransferTabVM.TabName = session.SessionName;
+            fileTransferTabVM.TabColor = session.Color;
+            fileTransferTabVM.TabColorVisibility = Visibility.Visible;
+            fileTransferTabVM.MainWindow = mainWindow;
             session.OpenCounter++;
 
-            return puttyTabVM;
+            return fileTransferTabVM;
         }
 
         public OverviewTabViewModel CreateOverviewTab()

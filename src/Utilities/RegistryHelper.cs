@@ -38,12 +38,9 @@ namespace VelmeVex.Utilities
                         using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(@"Software\SimonTatham\PuTTY\Sessions\" + sessionid, false))
                         {
                             object value = registryKey.GetValue(key);
-                            // Count() forces the Select, so ChangeType runs and throws into the
-                            // catch if the value can't convert to the setter's type. The array
-                            // length is the setter's parameter count, one for a property.
-                            object[] objs = new object[method.GetParameters().Select((p, i) => Convert.ChangeType(value, p.ParameterType)).Count()];
-                            // The registry value is passed converted to the setter's type.
-                            objs[0] = Convert.ChangeType(value, method.GetParameters()[0].ParameterType);
+                            // The registry value is passed converted to the setter's type; a value
+                            // that can't convert throws into the catch.
+                            object[] objs = { Convert.ChangeType(value, method.GetParameters()[0].ParameterType) };
                             method.Invoke(session, objs);
                         }
                     }
@@ -74,8 +71,7 @@ namespace VelmeVex.Utilities
                 {
 
 
-                    object[] objects = new object[0];
-                    var value = method.Invoke(session, objects);
+                    var value = method.Invoke(session, new object[0]);
                     string key = method.Name.Substring(4); //remove get_ from name
 
                     // CreateSubKey opens the session key or creates it if it is absent.
@@ -95,8 +91,7 @@ namespace VelmeVex.Utilities
             {
                 // A missing Sessions key gives an empty sequence. The names are copied to an array
                 // before the key is disposed.
-                var subKeyNames = registryKey?.GetSubKeyNames() ?? Enumerable.Empty<String>();
-                return subKeyNames;
+                return registryKey?.GetSubKeyNames() ?? Enumerable.Empty<String>();
             }
         }
 

@@ -464,8 +464,8 @@ namespace VelmeVex.ViewModel
                 NotifyPropertyChanged("ConnectionType");
                 NotifyPropertyChanged("PassphraseSettingsVisible");
                 // This runs after the assignment, so ConnectionType here already holds the new
-                // type; 0 is the enum's zero value.
-                TerminalProtocolSelected = (ConnectionType                      == 0                               || 
+                // type.
+                TerminalProtocolSelected = (ConnectionType                      == ConnectionTypeEnum.SSHv1        || 
                                             ConnectionType                      == ConnectionTypeEnum.SSHv2        || 
                                             value                               == ConnectionTypeEnum.Telnet);
                 NotifyPropertyChanged("TerminalProtocolSelected");
@@ -480,7 +480,7 @@ namespace VelmeVex.ViewModel
         {
             get
             {
-                return (ConnectionType          == 0                          ||
+                return (ConnectionType          == ConnectionTypeEnum.SSHv1   ||
                         ConnectionType          == ConnectionTypeEnum.SSHv2   || 
                         ConnectionType          == ConnectionTypeEnum.SCP     || 
                         ConnectionType          == ConnectionTypeEnum.SFTP);

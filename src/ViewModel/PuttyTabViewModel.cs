@@ -389,13 +389,13 @@ namespace VelmeVex.ViewModel
                 string file = 
                     this.ValidateFileName(
                         newSession.SessionName + "_" + stamp + ".log");
-                string combo = Path.Combine(path, file);
+                string logFilePath = Path.Combine(path, file);
 
                 // The -sessionlog argument is only added if the folder already exists; the folder
                 // is never created here.
                 if (Directory.Exists(path))
                 {
-                    argLog = " -sessionlog \"" + combo + "\"";
+                    argLog = " -sessionlog \"" + logFilePath + "\"";
                 }
                 else
                 {
@@ -492,24 +492,24 @@ namespace VelmeVex.ViewModel
 
         private string ValidatePath(string path)
         {
-            StringBuilder rx = new StringBuilder(path);
+            StringBuilder sanitized = new StringBuilder(path);
             char[] invalidPath = Path.GetInvalidPathChars();
             foreach (char c in invalidPath)
             {
-                rx.Replace(c, '_');
+                sanitized.Replace(c, '_');
             }
-            return rx.ToString();
+            return sanitized.ToString();
         }
 
         private string ValidateFileName(string fileName)
         {
-            StringBuilder rx = new StringBuilder(fileName);
+            StringBuilder sanitized = new StringBuilder(fileName);
             char[] invalidFile = Path.GetInvalidFileNameChars();
             foreach (char c in invalidFile)
             {
-                rx.Replace(c, '_');
+                sanitized.Replace(c, '_');
             }
-            return rx.ToString();
+            return sanitized.ToString();
         }
 
         /// <summary>
@@ -704,8 +704,7 @@ namespace VelmeVex.ViewModel
         private void RegisterWindowsEventHook()
         {
             // Setup Windows event handling on this thread
-            // EVENT_SYSTEM_CAPTURESTART
-            uint minMaxEvent = 0x0008;
+            uint captureStartEvent = (uint)Win32.WinEvents.EVENT_SYSTEM_CAPTURESTART;
 
             // A reconnect registers again, so the hook of the previous putty process is removed
             // first; this runs on the dispatcher thread, which set that hook.
@@ -719,7 +718,7 @@ namespace VelmeVex.ViewModel
 
             // Set window event hook for PuTTY app
             this.winEventHook = Win32.SetWinEventHook(
-                minMaxEvent, minMaxEvent, 
+                captureStartEvent, captureStartEvent, 
                 IntPtr.Zero, 
                 this.winEventDelegate, 
                 (uint)PuttyProcess.Id, 
@@ -904,11 +903,11 @@ namespace VelmeVex.ViewModel
             this.MainWindow.Dispatcher.Invoke(() =>
             {
                 // Set cursor
-                Cursor temp = Cursors.Wait;
+                Cursor waitCursor = Cursors.Wait;
 
-                Mouse.OverrideCursor = temp;
+                Mouse.OverrideCursor = waitCursor;
 
-                return temp;
+                return waitCursor;
             });
 
             try
@@ -919,7 +918,7 @@ namespace VelmeVex.ViewModel
             catch (Exception ex)
             {
                 log.Error(
-                    $"Error typing telnet password/script.", ex);
+                    "Error typing telnet password/script.", ex);
             }
             finally
             {

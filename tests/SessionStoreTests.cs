@@ -64,13 +64,13 @@ namespace VelmeVex.Tests
 
         private static void WritePuttySession(string name, string host, int port, string protocol, string user, string key)
         {
-            using (var key2 = Registry.CurrentUser.CreateSubKey(PuttySessions + name))
+            using (var sessionKey = Registry.CurrentUser.CreateSubKey(PuttySessions + name))
             {
-                key2.SetValue("HostName", host);
-                key2.SetValue("PortNumber", port, RegistryValueKind.DWord);
-                key2.SetValue("Protocol", protocol);
-                key2.SetValue("UserName", user);
-                key2.SetValue("PublicKeyFile", key);
+                sessionKey.SetValue("HostName", host);
+                sessionKey.SetValue("PortNumber", port, RegistryValueKind.DWord);
+                sessionKey.SetValue("Protocol", protocol);
+                sessionKey.SetValue("UserName", user);
+                sessionKey.SetValue("PublicKeyFile", key);
             }
         }
 

@@ -18,15 +18,15 @@ namespace VelmeVex.Converters
         {
             if (values != null && values.Length == 2)
             {
-                Guid credentialId;
+                Guid groupId;
 
                 // values[0] must not be null, since ToString is called before parsing.
-                if (Guid.TryParse(values[0].ToString(), out credentialId))
+                if (Guid.TryParse(values[0].ToString(), out groupId))
                 {
-                    if (values[1] is ICollection<Group> credentials)
+                    if (values[1] is ICollection<Group> groups)
                     {
                         // Null when no group has this id; the first match wins if ids repeat.
-                        return credentials.FirstOrDefault(c => c.Id == credentialId)?.Name;
+                        return groups.FirstOrDefault(g => g.Id == groupId)?.Name;
                     }
                 }
             }

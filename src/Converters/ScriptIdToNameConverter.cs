@@ -17,15 +17,15 @@ namespace VelmeVex.Converters
         {
             if (values != null && values.Length == 2)
             {
-                Guid credentialId;
+                Guid scriptId;
 
                 // values[0] must not be null, since ToString is called before parsing.
-                if (Guid.TryParse(values[0].ToString(), out credentialId))
+                if (Guid.TryParse(values[0].ToString(), out scriptId))
                 {
                     if (values[1] is ICollection<AuthenticateScript> scripts)
                     {
                         // Null when no script has this id; the first match wins if ids repeat.
-                        return scripts.FirstOrDefault(c => c.Id == credentialId)?.Name;
+                        return scripts.FirstOrDefault(s => s.Id == scriptId)?.Name;
                     }
                 }
             }

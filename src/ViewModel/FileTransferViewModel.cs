@@ -656,10 +656,7 @@ namespace VelmeVex.ViewModel
                 {
                     Task.Run(() =>
                     {
-                        string targetFile;
-
-                        var pathFileName = Path.GetFileName(path);
-                        targetFile = Path.GetTempPath() + pathFileName;
+                        string targetFile = Path.GetTempPath() + Path.GetFileName(path);
 
                         winsession.GetFiles(path, targetFile);
 
@@ -839,7 +836,7 @@ namespace VelmeVex.ViewModel
             if (IsRemoteBusy) return;
 
             IsRemoteBusy = true;
-            var tmp = remoteRoot;
+            var previousRoot = remoteRoot;
             if (!string.IsNullOrEmpty(path))
                 RemoteRoot = path;
             Task.Run(() =>
@@ -864,7 +861,7 @@ namespace VelmeVex.ViewModel
                 }
                 catch (SessionRemoteException e)
                 {
-                    RemoteRoot = tmp;
+                    RemoteRoot = previousRoot;
                     if (e.Message.Contains("No media in drive") || (e.Message.Contains("Could not retrieve directory listing") && State == ConnectionState.Connected))
                     {
                         WinSCPError = e.Message;
@@ -879,7 +876,7 @@ namespace VelmeVex.ViewModel
                 }
                 catch (Exception e)
                 {
-                    RemoteRoot = tmp;
+                    RemoteRoot = previousRoot;
                     State = ConnectionState.Disconnected;
                     ErrorMessage = e.Message;
                     RaisePropertyChanged("ErrorMessage");
@@ -959,8 +956,8 @@ namespace VelmeVex.ViewModel
 
         public void AddFileTransferItem(IList filetransferitems, bool? isLocalTarget = null)
         {
-            if (filetransferitems is IList<FileTransferItem> filetransferitems2)
-                OnCopy(filetransferitems2.ToList(), IsLocalActive ? Env.Local : Env.Remote, !IsLocalActive ? Env.Local : Env.Remote);
+            if (filetransferitems is IList<FileTransferItem> transferItems)
+                OnCopy(transferItems.ToList(), IsLocalActive ? Env.Local : Env.Remote, !IsLocalActive ? Env.Local : Env.Remote);
 
             if (filetransferitems is string[] filepaths)
                 OnCopy(filepaths.Select(x => new FileTransferItem() { FileName = Path.GetFileName(x), IsDirectory = Directory.Exists(x) }).ToList(), Env.Local, isLocalTarget.GetValueOrDefault() ? Env.Local : Env.Remote, Path.GetDirectoryName(filepaths.FirstOrDefault()));
@@ -1023,13 +1020,13 @@ namespace VelmeVex.ViewModel
         private void OpenOverview()
         {
             int index = ((MainWindowBase)MainWindow.DataContext).ItemCollection.IndexOf(this);
-            var tex = new OverviewTabViewModel(MainWindow)
+            var overviewTab = new OverviewTabViewModel(MainWindow)
             {
                 TabName = "Overview",
                 TabNumber = TabNumber,
             };
-            ((MainWindowBase)MainWindow.DataContext).ItemCollection[index] = tex;
-            ((MainWindowBase)MainWindow.DataContext).SelectedTab = tex;
+            ((MainWindowBase)MainWindow.DataContext).ItemCollection[index] = overviewTab;
+            ((MainWindowBase)MainWindow.DataContext).SelectedTab = overviewTab;
         }
     }
 }

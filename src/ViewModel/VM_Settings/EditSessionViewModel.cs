@@ -501,7 +501,7 @@ namespace VelmeVex.ViewModel.VM_Settings
             {
                 // The session is matched by Id. No match means a new session is added, otherwise
                 // the stored one is updated in place.
-                var previousSession = SaveSession(MainWindow.AppViewModel.Sessions.FirstOrDefault(s => s.Id == EditedSession.Id));
+                var savedSession = SaveSession(MainWindow.AppViewModel.Sessions.FirstOrDefault(s => s.Id == EditedSession.Id));
 
                 // This adds a credentials entry only when a credential field was filled in while
                 // "create new credentials" (Guid.Empty) is selected.
@@ -512,13 +512,13 @@ namespace VelmeVex.ViewModel.VM_Settings
                     // Guid.Empty, so the stored session is linked to the new credentials only
                     // here. EditedSession gets the same ID so the UpdateGUI call below selects the
                     // new entry in the credentials combo.
-                    previousSession.CredentialsID = EditedCredentials.Id;
+                    savedSession.CredentialsID = EditedCredentials.Id;
                     EditedSession.CredentialsID = EditedCredentials.Id;
                     // Starting a fresh object empties the credentials form for the next save.
                     EditedCredentials = new Credentials();
                 }
 
-                SessionListVm.SelectItem(previousSession);
+                SessionListVm.SelectItem(savedSession);
                 SessionListVm.ListUpdate();
 
                 NewItem = false;
